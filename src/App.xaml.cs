@@ -24,7 +24,7 @@ using CalendarApp.Services;
 using CalendarApp.Services.Sync;
 using CalendarApp.ViewModels;
 using CalendarApp.Views;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Toolkit.Uwp.Notifications;
@@ -166,9 +166,11 @@ public partial class App : Application
         var window = Services.GetRequiredService<MainWindow>();
         MainWindow = window;
 
-        // With --minimized, the window is still created and assigned to MainWindow so that tray
-        // actions can show it later, but it stays hidden and the update check is skipped.
-        var startMinimized = e.Args.Contains("--minimized");
+        // With --minimized (auto start passes it) and the StartMinimized setting on, the window is
+        // still created and assigned to MainWindow so that tray actions can show it later, but it
+        // stays hidden and the update check is skipped.
+        var startMinimized = e.Args.Contains("--minimized")
+            && Services.GetRequiredService<SettingsService>().GetBoolAsync("StartMinimized", true).GetAwaiter().GetResult();
         if (!startMinimized)
             window.Show();
 
@@ -464,6 +466,9 @@ public partial class App : Application
 
         _trayIcon.ContextMenu = menu;
         _trayIcon.TrayMouseDoubleClick += (_, _) => ShowMainWindow();
+        // A TaskbarIcon made in code rather than placed in XAML appears only once it is created.
+        // Efficiency mode stays off: the main window may be shown at the same time.
+        _trayIcon.ForceCreate(enablesEfficiencyMode: false);
     }
 
     /// <summary>

@@ -335,7 +335,9 @@ public class IcsService
                     ApplyRRule(current, value);
                     break;
                 case "EXDATE":
-                    current.ExceptionDates = ParseExDate(value);
+                    // An event may carry several EXDATE lines; the dates of all of them are kept.
+                    current.ExceptionDates = RecurrenceHelper.FormatExceptions(RecurrenceHelper.ParseExceptions(current.ExceptionDates)
+                        .Union(RecurrenceHelper.ParseExceptions(ParseExDate(value))).OrderBy(d => d));
                     break;
             }
         }
@@ -470,7 +472,8 @@ public class IcsService
     private static (DateTime Value, bool AllDay) ParseDate(string nameWithParams, string value)
     {
         value = value.Trim();
-        var isDateOnly = nameWithParams.Contains("VALUE=DATE", StringComparison.OrdinalIgnoreCase)
+        // VALUE=DATE-TIME is a timed value, so only the exact VALUE=DATE parameter marks a date.
+        var isDateOnly = nameWithParams.Split(';').Any(p => p.Trim().Equals("VALUE=DATE", StringComparison.OrdinalIgnoreCase))
                          || (value.Length == 8 && !value.Contains('T'));
         // A TZID parameter is not read, so times with a TZID are taken as local wall-clock time.
         var utc = value.EndsWith('Z');

@@ -76,7 +76,7 @@ namespace CalendarApp.ViewModels
                 && string.Equals(c.ColorHex, hex, StringComparison.OrdinalIgnoreCase));
             if (conflict) return false;
 
-            await _service.RecolorAsync(cat.Id, hex, autoRename: true);
+            await _service.RecolorAsync(cat.Id, hex, reassignEvents: true);
             await LoadAsync();
             App.RequestSyncSoon();
             return true;

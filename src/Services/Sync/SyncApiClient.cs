@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -57,7 +58,7 @@ public class SyncApiClient
         return await ReadAsync<CalendarsResponse>(resp, ct);
     }
 
-    public Task<InviteResponse> CreateInviteAsync(string baseUrl, string token, object body, CancellationToken ct = default)
+    public Task<InviteResponse> CreateInviteAsync(string baseUrl, string token, InviteRequest body, CancellationToken ct = default)
         => PostAsync<InviteResponse>(Url(baseUrl, "invites"), body, token, ct);
 
     public async Task<InvitesResponse> ListInvitesAsync(string baseUrl, string token, CancellationToken ct = default)

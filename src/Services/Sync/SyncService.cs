@@ -545,7 +545,7 @@ public class SyncService
     }
 
     // サーバーから来たカテゴリ色 CSV をローカルカテゴリに反映する（pull/解決の共通部。他人の予定や null は空で落とす）
-    private static void ApplyCategoriesFromCsv(CalendarEvent target, string? csv, Dictionary<string, Category> byColor)
+    internal static void ApplyCategoriesFromCsv(CalendarEvent target, string? csv, Dictionary<string, Category> byColor)
     {
         var list = new List<EventCategory>();
         if (!string.IsNullOrWhiteSpace(csv))
@@ -555,7 +555,7 @@ public class SyncService
         EventService.ApplyCategoryAssignments(target, list);
     }
 
-    private static List<Tag> ResolveTags(string? csv, Dictionary<Guid, Tag> bySync)
+    internal static List<Tag> ResolveTags(string? csv, Dictionary<Guid, Tag> bySync)
     {
         var list = new List<Tag>();
         if (string.IsNullOrWhiteSpace(csv)) return list;

@@ -217,9 +217,8 @@ public class SyncService
                 e.SyncId = Guid.NewGuid();
                 e.OwnerUserId = null;
                 // Pending flags are cleared so nothing left over from the lost membership is
-                // pushed to another calendar after re-login.
+                // pushed to another calendar after re-login. Deleted rows stay deleted.
                 e.IsDirty = false;
-                e.IsDeleted = false;
                 e.PendingServerDelete = false;
             }
             else db.Events.Remove(e);

@@ -14,8 +14,6 @@ namespace CalendarApp.ViewModels;
 /// </summary>
 public partial class EventEditViewModel : ObservableObject
 {
-    private static readonly string[] DowJp = { "日", "月", "火", "水", "木", "金", "土" };
-
     private readonly TagService _tagService;
     private readonly CategoryService _categoryService;
 
@@ -80,7 +78,7 @@ public partial class EventEditViewModel : ObservableObject
         _tagService = tagService;
         _categoryService = categoryService;
         for (var d = 0; d < 7; d++)
-            Weekdays.Add(new WeekdayToggleViewModel { Day = (DayOfWeek)d, Label = DowJp[d] });
+            Weekdays.Add(new WeekdayToggleViewModel { Day = (DayOfWeek)d, Label = MainViewModel.DowJp[d] });
     }
 
     public void LoadFrom(CalendarEvent ev)

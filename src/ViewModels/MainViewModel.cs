@@ -32,7 +32,7 @@ public partial class MainViewModel : ObservableObject
     /// Weekday names indexed by DayOfWeek, so index 0 is Sunday. RebuildWeekdayHeaders rotates this
     /// order when weeks start on Monday.
     /// </summary>
-    private static readonly string[] DowJp = { "日", "月", "火", "水", "木", "金", "土" };
+    internal static readonly string[] DowJp = { "日", "月", "火", "水", "木", "金", "土" };
     /// <summary>
     /// Header colors indexed the same way as DowJp: only Sunday (0) and Saturday (6) differ from
     /// the weekday color.

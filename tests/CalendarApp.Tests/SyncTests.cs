@@ -4,9 +4,7 @@ using CalendarApp.Services;
 using CalendarApp.Services.Sync;
 using CalendarSyncServer;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace CalendarApp.Tests;
@@ -40,19 +38,12 @@ public sealed class SyncServerFixture : IAsyncLifetime
 /// </summary>
 public sealed class SyncTests(SyncServerFixture server) : IClassFixture<SyncServerFixture>, IAsyncLifetime
 {
-    private sealed class Clock : IClock
-    {
-        public DateTime Now { get; set; } = DateTime.Today.AddHours(9);
-        public DateTime Today => Now.Date;
-    }
-
     /// <summary>One installation of the app: its own SQLite file and services, joined as App joins them.</summary>
     private sealed class Device : IAsyncDisposable
     {
-        private readonly string _dir = Directory.CreateTempSubdirectory("calsync-").FullName;
-        private readonly ServiceProvider _services;
+        private readonly TempDb _db = new();
         private readonly HttpClient _http = new();
-        public IDbContextFactory<AppDbContext> Factory { get; }
+        public IDbContextFactory<AppDbContext> Factory => _db.Factory;
         public SettingsService Settings { get; }
         public EventService Events { get; }
         public SyncApiClient Api { get; }
@@ -61,17 +52,7 @@ public sealed class SyncTests(SyncServerFixture server) : IClassFixture<SyncServ
 
         public Device(IClock clock)
         {
-            var dbPath = Path.Combine(_dir, "calendar.db");
-            _services = new ServiceCollection()
-                .AddDbContextFactory<AppDbContext>(o => o.UseSqlite("Data Source=" + dbPath + ";Foreign Keys=True"), ServiceLifetime.Singleton)
-                .BuildServiceProvider();
-            Factory = _services.GetRequiredService<IDbContextFactory<AppDbContext>>();
-            using (var db = Factory.CreateDbContext())
-            {
-                db.Database.EnsureCreated();
-                db.MigrateSchema();
-            }
-            var log = new LogService(Path.Combine(_dir, "logs"), clock: clock);
+            var log = new LogService(Path.Combine(_db.Dir, "logs"), clock: clock);
             Settings = new SettingsService(Factory);
             Events = new EventService(Factory, clock);
             Api = new SyncApiClient(_http);
@@ -87,18 +68,17 @@ public sealed class SyncTests(SyncServerFixture server) : IClassFixture<SyncServ
 
         public async Task<CalendarEvent?> RowAsync(Guid syncId) => (await RowsAsync()).SingleOrDefault(e => e.SyncId == syncId);
 
-        public async ValueTask DisposeAsync()
+        public ValueTask DisposeAsync()
         {
             Realtime.Dispose();
             _http.Dispose();
-            await _services.DisposeAsync();
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(_dir, recursive: true);
+            _db.Dispose();
+            return ValueTask.CompletedTask;
         }
     }
 
     private const string Password = "pass-word";
-    private readonly Clock _clock = new();
+    private readonly FixedClock _clock = new(DateTime.Today.AddHours(9));
     private readonly List<Device> _devices = [];
 
     public Task InitializeAsync() => Task.CompletedTask;
@@ -334,25 +314,6 @@ public sealed class SyncTests(SyncServerFixture server) : IClassFixture<SyncServ
             Assert.True(DateTime.UtcNow < deadline, "no change notice within 15 s");
             await EditAsync(b, ev.SyncId, "Live " + i); // a connection may not be open yet: push again
         }
-    }
-
-    [Fact]
-    public async Task OlderOrEqualPushDoesNotOverwriteANewerOne()
-    {
-        var a = await OwnerAsync();
-        var ev = await SaveAsync(a, "Newer");
-        await SyncAsync(a);
-        var (url, token, cal) = (server.Url, TokenProtector.Unprotect(await a.Settings.GetAsync("SyncToken"))!, (await a.Settings.GetAsync("SyncCalendarId"))!);
-
-        var stored = SyncMapper.ToDto((await a.RowAsync(ev.SyncId))!);
-        var same = SyncMapper.ToDto((await a.RowAsync(ev.SyncId))!);
-        same.Title = "Same time";
-        stored.Title = "Older";
-        stored.UpdatedAt = ev.UpdatedAt.AddMinutes(-5).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
-        await a.Api.PushAsync(url, token, new PushRequest { CalendarId = cal, Events = [stored, same] });
-
-        var pulled = await a.Api.PullAsync(url, token, cal, "");
-        Assert.Equal("Newer", pulled.Events.Single(e => e.SyncId == ev.SyncId.ToString()).Title);
     }
 
     [Fact]

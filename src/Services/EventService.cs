@@ -93,6 +93,7 @@ public class EventService
             Id = m.Id,
             SyncId = m.SyncId,
             IsDeleted = m.IsDeleted,
+            IsPrivate = m.IsPrivate,
             OwnerUserId = m.OwnerUserId,
             OwnerName = m.OwnerName,
             IsHidden = m.IsHidden,

@@ -71,6 +71,7 @@ namespace CalendarApp.Services
             h[Nth(10, 2)] = "スポーツの日";
             Add(11, 3, "文化の日");
             Add(11, 23, "勤労感謝の日");
+            if (year >= 1989 && year <= 2018) Add(12, 23, "天皇誕生日");
 
             // 2020 年・2021 年の五輪特別措置
             ApplyOlympicHolidayOverrides(year, h, Nth);

@@ -49,9 +49,9 @@ public class IcsService
         sb.Append("PRODID:-//CalendarApp//JP\r\n");
         sb.Append("CALSCALE:GREGORIAN\r\n");
 
-        // Every VEVENT in one export gets the same DTSTAMP, written as local floating time with no
-        // trailing Z.
-        var stamp = _clock.Now.ToString("yyyyMMddTHHmmss");
+        // Every VEVENT in one export gets the same DTSTAMP, written in UTC with a trailing Z as RFC
+        // 5545 requires.
+        var stamp = _clock.Now.ToUniversalTime().ToString("yyyyMMddTHHmmss") + "Z";
 
         foreach (var e in events)
         {
@@ -227,9 +227,10 @@ public class IcsService
             return null;
         }
         // Dates are sorted so the same set of exceptions always yields the same line.
-        var list = string.Join(",", ex.OrderBy(d => d).Select(d => d.ToString("yyyyMMdd")));
-        // EXDATE is always written as VALUE=DATE, even for timed events.
-        return "EXDATE;VALUE=DATE:" + list;
+        // A timed event's EXDATE carries the start time of the skipped occurrence, in the same
+        // floating form as its DTSTART, so other programs match it; all-day events take dates.
+        var list = string.Join(",", ex.OrderBy(d => d).Select(d => e.IsAllDay ? d.ToString("yyyyMMdd") : (d + e.StartTime.TimeOfDay).ToString("yyyyMMddTHHmmss")));
+        return (e.IsAllDay ? "EXDATE;VALUE=DATE:" : "EXDATE:") + list;
     }
 
     #endregion
@@ -392,8 +393,8 @@ public class IcsService
         e.RecurrenceCount = map.TryGetValue("COUNT", out var c) && int.TryParse(c, out var cv) ? cv : 0;
         if (map.TryGetValue("UNTIL", out var until))
         {
-            // Only the date part of UNTIL is kept. Its time and UTC marker are dropped.
-            var d = until.TrimEnd('Z');
+            // Only the date part of UNTIL is kept, the local date when it is given in UTC.
+            var d = LocalDateText(until);
             if (d.Length >= 8 && DateTime.TryParseExact(d[..8], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
             {
                 e.RecurrenceEndDate = dt;
@@ -455,7 +456,7 @@ public class IcsService
     private static string ParseExDate(string value)
     {
         var dates = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(s => s.TrimEnd('Z'))
+            .Select(LocalDateText)
             .Select(s =>
             {
                 if (s.Length < 8 || !DateTime.TryParseExact(s[..8], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
@@ -467,6 +468,16 @@ public class IcsService
             .Where(d => d.HasValue)
             .Select(d => d!.Value);
         return RecurrenceHelper.FormatExceptions(dates);
+    }
+
+    /// <summary>
+    /// A UTC time (ending in Z) is turned into local time as DTSTART is, so its local date comes
+    /// first; any other value is returned without its Z.
+    /// </summary>
+    private static string LocalDateText(string s)
+    {
+        var local = s.EndsWith('Z') ? ParseDate("", s).Value : default;
+        return local != default ? local.ToString("yyyyMMdd", CultureInfo.InvariantCulture) : s.TrimEnd('Z');
     }
 
     private static (DateTime Value, bool AllDay) ParseDate(string nameWithParams, string value)

@@ -72,6 +72,8 @@ public partial class MainViewModel : ObservableObject
     /// neither write settings nor start another load.
     /// </summary>
     private bool _suppressReload;
+    /// <summary>Counts RunSearchAsync passes, so an older pass that finishes late is dropped.</summary>
+    private int _searchPass;
 
     // ---- 所有者フィルタ ----
     public ObservableCollection<OwnerFilterOption> OwnerFilterOptions { get; } = new();
@@ -383,13 +385,18 @@ public partial class MainViewModel : ObservableObject
 
     private async Task RunSearchAsync()
     {
+        // Passes overlap while the user types; only the latest one fills the list, after its
+        // query has returned, so results are neither doubled nor stale.
+        var pass = ++_searchPass;
+        var tagIds = SelectedFilterTagIds;
+        var found = IsSearching ? await _eventService.SearchAsync(SearchQuery, tagIds, 200) : new List<CalendarEvent>();
+        if (pass != _searchPass) return;
         SearchResults.Clear();
         if (IsSearching)
         {
-            var tagIds = SelectedFilterTagIds;
             // The service returns at most 200 matches. Of the calendar rules, only the own-events
             // condition for tag searches is applied again here.
-            foreach (var ev in await _eventService.SearchAsync(SearchQuery, tagIds, 200))
+            foreach (var ev in found)
             {
                 if (tagIds.Count > 0 && !IsMine(ev)) continue;
                 SearchResults.Add(ev);
@@ -704,17 +711,17 @@ public partial class MainViewModel : ObservableObject
         }
 
         // 重なっている予定は右へずらして表示する
-        var activeEnds = new List<DateTime>();
+        var laneEnds = new List<DateTime>();
         foreach (var ev in timed)
         {
             var start = ev.StartTime < dayStart ? dayStart : ev.StartTime;
             var end = ev.EndTime > dayEnd ? dayEnd : ev.EndTime;
-            // Before placing the next block, ends at or before its start are dropped. Its lane is
-            // the number of events still running, so each overlapping event shifts 14 further
-            // right.
-            activeEnds.RemoveAll(e => e <= start);
-            var lane = activeEnds.Count;
-            activeEnds.Add(end);
+            // Each block takes the first lane whose last block has ended by its start, as the
+            // month view's bars do, so an overlapping event shifts 14 further right per lane.
+            var lane = 0;
+            while (lane < laneEnds.Count && laneEnds[lane] > start) lane++;
+            if (lane == laneEnds.Count) laneEnds.Add(end);
+            else laneEnds[lane] = end;
 
             // A start at 9:30 gives 570 / 60 × 44 = 418. The minimum height of 22 is half an hour,
             // so a 15-minute event still shows as 22 tall.

@@ -22,7 +22,7 @@ public sealed class EventServiceTests : IDisposable
         var daily = await _events.SaveAsync(new CalendarEvent
         {
             Title = "朝会", StartTime = D("2025-06-02 09:00"), EndTime = D("2025-06-02 09:30"),
-            RecurrenceType = RecurrenceType.Daily, ExceptionDates = "2025-06-04",
+            RecurrenceType = RecurrenceType.Daily, ExceptionDates = "2025-06-04", IsPrivate = true,
         });
         var single = await _events.SaveAsync(new CalendarEvent
             { Title = "歯医者", StartTime = D("2025-06-03 14:00"), EndTime = D("2025-06-03 15:00") });
@@ -38,7 +38,7 @@ public sealed class EventServiceTests : IDisposable
         var list = await _events.GetEventsInRangeAsync(D("2025-06-02"), D("2025-06-07"));
 
         Assert.Equal("06-02 09:00 朝会 | 06-03 09:00 朝会 | 06-05 09:00 朝会 | 06-05 14:00 歯科 | 06-06 09:00 朝会", Show(list));
-        Assert.All(list.Where(e => e.Title == "朝会"), e => Assert.Equal(daily.Id, e.Id));
+        Assert.All(list.Where(e => e.Title == "朝会"), e => Assert.Equal((daily.Id, true), (e.Id, e.IsPrivate)));
         await using var db = await _db.Factory.CreateDbContextAsync();
         Assert.Equal(3, await db.Events.CountAsync());
         var deleted = await db.Events.SingleAsync(e => e.Id == gone.Id);

@@ -46,6 +46,7 @@ public sealed class IcsServiceTests : IDisposable
 
         Assert.Equal(2, count);
         Assert.All(File.ReadAllLines(file), line => Assert.True(Encoding.UTF8.GetByteCount(line) <= 75, line));
+        Assert.Contains("EXDATE:20250611T100000\r\n", File.ReadAllText(file));
         var expected = await _events.GetEventsInRangeAsync(D("2025-06-01"), D("2025-07-15"));
         Assert.Equal(9, expected.Count);
         Assert.Equal(Dump(expected), Dump(await imported.GetEventsInRangeAsync(D("2025-06-01"), D("2025-07-15"))));
@@ -98,9 +99,10 @@ public sealed class IcsServiceTests : IDisposable
             SUMMARY:weekly
             DTSTART;VALUE=DATE-TIME:20250602T100000
             DTEND;VALUE=DATE-TIME:20250602T110000
-            RRULE:FREQ=WEEKLY
+            RRULE:FREQ=WEEKLY;UNTIL=20250629T230000Z
             EXDATE:20250609T100000
             EXDATE:20250616T100000
+            EXDATE:20250622T230000Z
             END:VEVENT
             END:VCALENDAR
             """);
@@ -110,6 +112,7 @@ public sealed class IcsServiceTests : IDisposable
         await using var db = await _db.Factory.CreateDbContextAsync();
         var rows = await db.Events.Include(e => e.Reminders).OrderBy(e => e.Id).ToListAsync();
         var utc = new DateTime(2025, 6, 4, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
+        var (utcExDate, utcUntil) = (new DateTime(2025, 6, 22, 23, 0, 0, DateTimeKind.Utc).ToLocalTime(), new DateTime(2025, 6, 29, 23, 0, 0, DateTimeKind.Utc).ToLocalTime());
         Assert.Equal($"""
             2025-06-03T09:00:00~2025-06-03T10:00:00 allday=False no end memo= loc= rem=[] None/1/0///
             2025-06-10T00:00:00~2025-06-11T23:59:59 allday=True trip memo= loc= rem=[] None/1/0///
@@ -117,7 +120,7 @@ public sealed class IcsServiceTests : IDisposable
             {utc:s}~{utc.AddHours(1):s} allday=False utc call memo= loc= rem=[15,1590] None/1/0///
             2025-06-05T10:00:00~2025-06-05T11:00:00 allday=False a long summary that the sender folded in two memo=line1
             line2, with comma loc= rem=[] MonthlyByWeekday/1/3///
-            2025-06-02T10:00:00~2025-06-02T11:00:00 allday=False weekly memo= loc= rem=[] Weekly/1/0///2025-06-09,2025-06-16
+            2025-06-02T10:00:00~2025-06-02T11:00:00 allday=False weekly memo= loc= rem=[] Weekly/1/0//{utcUntil.Date:d}/2025-06-09,2025-06-16,{utcExDate:yyyy-MM-dd}
             """.ReplaceLineEndings("\n"), Dump(rows));
     }
 }

@@ -72,7 +72,8 @@ public class SyncService
             await _settings.SetBoolAsync("SyncIsAdmin", resp.IsAdmin, ct);
             var cals = await _api.ListCalendarsAsync(baseUrl, resp.Token, ct);
             // The server's default calendar is preferred; otherwise the first listed one is used.
-            // With no calendars, SyncCalendarId stays unset and IsConfiguredAsync stays false.
+            // With no calendars, SyncCalendarId and SyncRole are cleared and IsConfiguredAsync is
+            // false.
             var calId = string.IsNullOrEmpty(resp.DefaultCalendarId)
                 ? cals.Calendars.FirstOrDefault()?.Id
                 : resp.DefaultCalendarId;
@@ -82,6 +83,11 @@ public class SyncService
                 // ロールも保存する（無いと編集が閲覧専用と判定される）
                 var role = cals.Calendars.FirstOrDefault(c => c.Id == calId)?.Role ?? "";
                 await _settings.SetAsync("SyncRole", role, ct);
+            }
+            else
+            {
+                await _settings.SetAsync("SyncCalendarId", "", ct);
+                await _settings.SetAsync("SyncRole", "", ct);
             }
         }
         return resp;
@@ -235,6 +241,7 @@ public class SyncService
         await _settings.SetBoolAsync("SyncIsAdmin", false, ct);
         await _settings.SetAsync("SyncRole", "", ct);
         await _settings.SetAsync("SharedMembers", "", ct); // 表示名解決用のメンバーキャッシュもリセット
+        _membersRefreshedAt = DateTime.MinValue;
     }
 
     // ---- メンバー追加 ----

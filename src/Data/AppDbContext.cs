@@ -42,7 +42,7 @@ public class AppDbContext : DbContext
                          l => l.HasOne(typeof(Tag)).WithMany().HasForeignKey("TagId").OnDelete(DeleteBehavior.Cascade),
                          r => r.HasOne(typeof(CalendarEvent)).WithMany().HasForeignKey("EventId").OnDelete(DeleteBehavior.Cascade));
 
-        // イベント↔カテゴリの複合キー結合（4-B）
+        // イベント↔カテゴリの複合キー結合
         modelBuilder.Entity<EventCategory>(b =>
         {
             b.ToTable("EventCategories");
@@ -202,7 +202,7 @@ public class AppDbContext : DbContext
     }
 
     /// <summary>
-    /// 4-B（v17）：イベント↔カテゴリを複合キー結合テーブル（EventCategories）へ移行する
+    /// v17：イベント↔カテゴリを複合キー結合テーブル（EventCategories）へ移行する
     /// （1回限りの変換。対応するカテゴリが無い値は読み飛ばす）。
     /// </summary>
     private void ApplyEventCategoriesV17()

@@ -61,7 +61,7 @@ public class ScheduleMonitorService : IDisposable
 
     public void Start()
     {
-        // タイマー停止後は Stop の Cancel で再開できないため、再開時にトークンを作り直す（C-3）
+        // タイマー停止後は Stop の Cancel で再開できないため、再開時にトークンを作り直す
         if (_cts.IsCancellationRequested)
         {
             _cts.Dispose();
@@ -119,7 +119,7 @@ public class ScheduleMonitorService : IDisposable
             catch (OperationCanceledException) { throw; }
             catch (Exception ex) { _log.Error("URL auto-open check failed; skipping.", ex); }
 
-            // 繰り返し予定は通知済みでも次のオカレンスがあるため必ず対象に含める（C-10）
+            // 繰り返し予定は通知済みでも次のオカレンスがあるため必ず対象に含める
             // 予定数は十分少ないので一括取得して C# 側でオカレンス計算する
             var pending = await db.Reminders
                 .Include(r => r.Event)
@@ -177,7 +177,7 @@ public class ScheduleMonitorService : IDisposable
         }
         catch (OperationCanceledException)
         {
-            // キャンセルは正常終了。後片付けは finally のみ（B-14）
+            // キャンセルは正常終了。後片付けは finally のみ
         }
         catch (Exception ex)
         {

@@ -47,7 +47,7 @@ public sealed class SyncConflictItemViewModel
 }
 
 /// <summary>
-/// 同期競合の解決ビュー（要件定義.md §19.8 / 設計書.md §8.1）。
+/// 同期競合の解決ビュー。
 /// 競合したイベントを local/server 比較で表示し、
 /// 「この端末の変更を保持 / サーバの変更を採用」を選ばせる。
 /// </summary>

@@ -18,7 +18,7 @@ namespace CalendarApp.ViewModels
 
         public ObservableCollection<Category> Categories { get; } = new();
 
-        [ObservablePropertyAttribute]
+        [ObservableProperty]
         private Category? _selected;
 
         public List<string> Palette { get; } = new()

@@ -16,7 +16,7 @@ namespace CalendarApp.ViewModels
         /// <summary>
         /// Bound to the row's checkbox; the generated IsSelected raises change notification.
         /// </summary>
-        [ObservablePropertyAttribute]
+        [ObservableProperty]
         private bool _isSelected;
 
         /// <summary>元の割当順(複数カテゴリ予定の選択順を保つためのもの)。</summary>

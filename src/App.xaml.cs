@@ -133,10 +133,10 @@ public partial class App : Application
         try
         {
             var settings = Services.GetRequiredService<SettingsService>();
-            var baseUrl = settings.GetAsync("SyncBaseUrl", null, default).GetAwaiter().GetResult();
+            var baseUrl = settings.GetAsync(SettingsKeys.SyncBaseUrl, null, default).GetAwaiter().GetResult();
             if (string.Equals(baseUrl?.TrimEnd('/'), "https://calendar-sync-legacy.example", StringComparison.OrdinalIgnoreCase))
             {
-                settings.SetAsync("SyncBaseUrl", "https://calendar-sync.example", default).GetAwaiter().GetResult();
+                settings.SetAsync(SettingsKeys.SyncBaseUrl, "https://calendar-sync.example", default).GetAwaiter().GetResult();
                 _log.Info("Sync base URL migrated to custom domain.");
             }
         }
@@ -170,7 +170,7 @@ public partial class App : Application
         // still created and assigned to MainWindow so that tray actions can show it later, but it
         // stays hidden and the update check is skipped.
         var startMinimized = e.Args.Contains("--minimized")
-            && Services.GetRequiredService<SettingsService>().GetBoolAsync("StartMinimized", true).GetAwaiter().GetResult();
+            && Services.GetRequiredService<SettingsService>().GetBoolAsync(SettingsKeys.StartMinimized, true).GetAwaiter().GetResult();
         if (!startMinimized)
             window.Show();
 

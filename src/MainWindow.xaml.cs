@@ -110,7 +110,7 @@ namespace CalendarApp
                 // The settings read blocks here so that the placement is applied before the window
                 // appears.
                 string? blob = _settings.GetAsync(
-                    "WindowPlacement",
+                    SettingsKeys.WindowPlacement,
                     null).GetAwaiter().GetResult();
 
                 if (string.IsNullOrWhiteSpace(blob))
@@ -191,7 +191,7 @@ namespace CalendarApp
                 show, n.Left, n.Top, n.Right, n.Bottom);
 
             // The write is fire-and-forget; its result is not awaited.
-            _ = _settings.SetAsync("WindowPlacement", blob);
+            _ = _settings.SetAsync(SettingsKeys.WindowPlacement, blob);
         }
 
         private void DayCell_MouseDown(object sender, MouseButtonEventArgs e)

@@ -128,9 +128,9 @@ public class ScheduleMonitorService : IDisposable
                 .ToListAsync(ct);
             if (pending.Count == 0) return;
 
-            var style = await _settings.GetAsync("NotificationStyle", "Outlook", ct) ?? "Outlook";
+            var style = await _settings.GetAsync(SettingsKeys.NotificationStyle, "Outlook", ct) ?? "Outlook";
             var useWindows = string.Equals(style, "Windows", StringComparison.OrdinalIgnoreCase);
-            var soundEnabled = await _settings.GetBoolAsync("NotificationSound", true, ct);
+            var soundEnabled = await _settings.GetBoolAsync(SettingsKeys.NotificationSound, true, ct);
 
             var changed = false;
             foreach (var r in pending)
@@ -191,8 +191,8 @@ public class ScheduleMonitorService : IDisposable
 
     private async Task CheckAgendaAsync(DateTime now, CancellationToken ct)
     {
-        if (!await _settings.GetBoolAsync("AgendaEnabled", false, ct)) return;
-        var timeStr = await _settings.GetAsync("AgendaTime", "08:00", ct) ?? "08:00";
+        if (!await _settings.GetBoolAsync(SettingsKeys.AgendaEnabled, false, ct)) return;
+        var timeStr = await _settings.GetAsync(SettingsKeys.AgendaTime, "08:00", ct) ?? "08:00";
         if (!TimeSpan.TryParse(timeStr, out var at)) return;
 
         var today = now.Date;
@@ -201,7 +201,7 @@ public class ScheduleMonitorService : IDisposable
         // without any log entry.
         if (now < today + at) return; // まだ設定の時刻より前
         var todayKey = today.ToString("yyyy-MM-dd");
-        if (await _settings.GetAsync("AgendaLastSent", "", ct) == todayKey) return; // 今日ぶんは送信済み
+        if (await _settings.GetAsync(SettingsKeys.AgendaLastSent, "", ct) == todayKey) return; // 今日ぶんは送信済み
 
         var evs = await _events.GetEventsInRangeAsync(today, today.AddDays(1), ct);
         // All-day events come first, then timed events by start time. At most 8 lines are listed;
@@ -232,7 +232,7 @@ public class ScheduleMonitorService : IDisposable
         }
         // Saved without the token so a notification that was already shown is still recorded and
         // not sent twice.
-        await _settings.SetAsync("AgendaLastSent", todayKey, CancellationToken.None);
+        await _settings.SetAsync(SettingsKeys.AgendaLastSent, todayKey, CancellationToken.None);
         _log.Info($"Agenda notification sent for {todayKey} ({ordered.Count} events).");
     }
 

@@ -22,7 +22,7 @@ public class ThemeService
     /// </summary>
     public async Task InitializeAsync(CancellationToken ct = default)
     {
-        var theme = await _settings.GetAsync("Theme", "Light", ct)
+        var theme = await _settings.GetAsync(SettingsKeys.Theme, "Light", ct)
                     ?? "Light";
         Apply(theme);
     }
@@ -57,6 +57,6 @@ public class ThemeService
     public async Task SetThemeAsync(string theme, CancellationToken ct = default)
     {
         Apply(theme);
-        await _settings.SetAsync("Theme", theme, ct);
+        await _settings.SetAsync(SettingsKeys.Theme, theme, ct);
     }
 }

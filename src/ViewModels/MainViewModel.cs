@@ -167,28 +167,28 @@ public partial class MainViewModel : ObservableObject
     {
         // Each setting comes with a default, so missing keys yield Sunday week start, month
         // scrolling, a 24-hour clock and no user id.
-        AppTime.Use24Hour = await _settings.GetBoolAsync("TimeFormat24h", true);
-        _weekStartsMonday = await _settings.GetAsync("WeekStart", "Sunday") == "Monday";
-        _monthScrollByWeek = await _settings.GetAsync("MonthScrollUnit", "Month") == "Week";
-        var reminder = await _settings.GetAsync("DefaultReminderMinutes", "10");
+        AppTime.Use24Hour = await _settings.GetBoolAsync(SettingsKeys.TimeFormat24h, true);
+        _weekStartsMonday = await _settings.GetAsync(SettingsKeys.WeekStart, "Sunday") == "Monday";
+        _monthScrollByWeek = await _settings.GetAsync(SettingsKeys.MonthScrollUnit, "Month") == "Week";
+        var reminder = await _settings.GetAsync(SettingsKeys.DefaultReminderMinutes, "10");
         _defaultReminderMinutes = int.TryParse(reminder, out var minutes) ? minutes : 10;
-        _myUserId = await _settings.GetAsync("SyncUserId", "");
+        _myUserId = await _settings.GetAsync(SettingsKeys.SyncUserId, "");
         // An empty role means CanModify allows editing only of the user's own events.
-        _myRole = await _settings.GetAsync("SyncRole", "") ?? "";
+        _myRole = await _settings.GetAsync(SettingsKeys.SyncRole, "") ?? "";
 
-        var ownerFilter = await _settings.GetAsync("OwnerFilter", "") ?? "";
+        var ownerFilter = await _settings.GetAsync(SettingsKeys.OwnerFilter, "") ?? "";
         // When OwnerFilter is unset, the boolean ShowAllOwners setting decides between "all" and
         // "mine".
         if (string.IsNullOrEmpty(ownerFilter))
         {
-            ownerFilter = await _settings.GetBoolAsync("ShowAllOwners", false) ? "all" : "mine";
+            ownerFilter = await _settings.GetBoolAsync(SettingsKeys.ShowAllOwners, false) ? "all" : "mine";
         }
         _ownerFilterKey = ownerFilter;
 
         // Assigning ShowHidden here would otherwise persist the value again and trigger a load
         // from OnShowHiddenChanged.
         _suppressReload = true;
-        ShowHidden = await _settings.GetBoolAsync("ShowHidden", false);
+        ShowHidden = await _settings.GetBoolAsync(SettingsKeys.ShowHidden, false);
         _suppressReload = false;
 
         // Rebuilt because the hour format and the week start may have changed.
@@ -203,7 +203,7 @@ public partial class MainViewModel : ObservableObject
     public async Task ApplySettingsAsync()
     {
         await LoadDisplaySettingsAsync();
-        var view = await _settings.GetAsync("DefaultView", "Month");
+        var view = await _settings.GetAsync(SettingsKeys.DefaultView, "Month");
         ViewMode = view switch
         {
             "Week" => CalendarViewMode.Week,
@@ -473,7 +473,7 @@ public partial class MainViewModel : ObservableObject
             byId[id] = name;
         }
 
-        var json = await _settings.GetAsync("SharedMembers", "");
+        var json = await _settings.GetAsync(SettingsKeys.SharedMembers, "");
         if (!string.IsNullOrWhiteSpace(json))
         {
             try
@@ -986,14 +986,14 @@ public partial class MainViewModel : ObservableObject
         // During a programmatic reselection, only the key and the tag state are updated. Nothing
         // is persisted or reloaded.
         if (_suppressReload) return;
-        _ = _settings.SetAsync("OwnerFilter", value.Key);
+        _ = _settings.SetAsync(SettingsKeys.OwnerFilter, value.Key);
         _ = ApplyFilterAsync();
     }
 
     partial void OnShowHiddenChanged(bool value)
     {
         if (_suppressReload) return;
-        _ = _settings.SetBoolAsync("ShowHidden", value);
+        _ = _settings.SetBoolAsync(SettingsKeys.ShowHidden, value);
         _ = LoadAsync();
     }
 

@@ -91,34 +91,34 @@ public partial class SettingsViewModel : ObservableObject
     {
         _loading = true;
         AutoStartEnabled = _autoStart.IsEnabled();
-        StartMinimized = await _settings.GetBoolAsync("StartMinimized", true);
-        var style = await _settings.GetAsync("NotificationStyle", "Outlook");
+        StartMinimized = await _settings.GetBoolAsync(SettingsKeys.StartMinimized, true);
+        var style = await _settings.GetAsync(SettingsKeys.NotificationStyle, "Outlook");
         // Any stored value except "Windows" becomes "Outlook", including null, so the property
         // only ever holds those two values.
         NotificationStyle = style == "Windows" ? "Windows" : "Outlook";
-        NotificationSound = await _settings.GetBoolAsync("NotificationSound", true);
-        IsDarkTheme = (await _settings.GetAsync("Theme", "Light")) == "Dark";
-        WeekStartsMonday = (await _settings.GetAsync("WeekStart", "Sunday")) == "Monday";
-        Use24Hour = await _settings.GetBoolAsync("TimeFormat24h", true);
-        MonthScrollByWeek = (await _settings.GetAsync("MonthScrollUnit", "Month")) == "Week";
-        DefaultView = await _settings.GetAsync("DefaultView", "Month") ?? "Month";
-        var mins = await _settings.GetAsync("DefaultReminderMinutes", "10");
+        NotificationSound = await _settings.GetBoolAsync(SettingsKeys.NotificationSound, true);
+        IsDarkTheme = (await _settings.GetAsync(SettingsKeys.Theme, "Light")) == "Dark";
+        WeekStartsMonday = (await _settings.GetAsync(SettingsKeys.WeekStart, "Sunday")) == "Monday";
+        Use24Hour = await _settings.GetBoolAsync(SettingsKeys.TimeFormat24h, true);
+        MonthScrollByWeek = (await _settings.GetAsync(SettingsKeys.MonthScrollUnit, "Month")) == "Week";
+        DefaultView = await _settings.GetAsync(SettingsKeys.DefaultView, "Month") ?? "Month";
+        var mins = await _settings.GetAsync(SettingsKeys.DefaultReminderMinutes, "10");
         // An unparsable value such as "abc" falls back to 10, while "-1" parses to -1 and matches
         // the no-notification option.
         DefaultReminderMinutes = int.TryParse(mins, out var m) ? m : 10;
-        AgendaEnabled = await _settings.GetBoolAsync("AgendaEnabled", false);
-        AgendaTime = await _settings.GetAsync("AgendaTime", "08:00") ?? "08:00";
-        SyncUrl = await _settings.GetAsync("SyncBaseUrl", "") ?? "";
+        AgendaEnabled = await _settings.GetBoolAsync(SettingsKeys.AgendaEnabled, false);
+        AgendaTime = await _settings.GetAsync(SettingsKeys.AgendaTime, "08:00") ?? "08:00";
+        SyncUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, "") ?? "";
         // An empty or whitespace-only stored address is replaced with the built-in default before
         // display.
         if (string.IsNullOrWhiteSpace(SyncUrl)) SyncUrl = DefaultSyncUrl;
-        SyncEmail = await _settings.GetAsync("SyncEmail", "") ?? "";
-        SyncUsername = await _settings.GetAsync("SyncUsername", "") ?? "";
-        var token = await _settings.GetAsync("SyncToken", "");
+        SyncEmail = await _settings.GetAsync(SettingsKeys.SyncEmail, "") ?? "";
+        SyncUsername = await _settings.GetAsync(SettingsKeys.SyncUsername, "") ?? "";
+        var token = await _settings.GetAsync(SettingsKeys.SyncToken, "");
         // Sign-in state is inferred only from whether a token is stored. The token itself is not
         // kept in this model.
         SyncLoggedIn = !string.IsNullOrEmpty(token);
-        SyncIsAdmin = await _settings.GetBoolAsync("SyncIsAdmin", false);
+        SyncIsAdmin = await _settings.GetBoolAsync(SettingsKeys.SyncIsAdmin, false);
         SyncStatus = SyncLoggedIn ? $"接続済み: {SyncEmail}" : "未接続";
         _loading = false;
     }
@@ -132,26 +132,26 @@ public partial class SettingsViewModel : ObservableObject
     /// The returned task is discarded so the setter returns at once, and this pattern repeats in
     /// the handlers below.
     /// </summary>
-    partial void OnStartMinimizedChanged(bool value) { if (!_loading) _ = _settings.SetBoolAsync("StartMinimized", value); }
-    partial void OnNotificationStyleChanged(string value) { if (!_loading) _ = _settings.SetAsync("NotificationStyle", value == "Windows" ? "Windows" : "Outlook"); }
-    partial void OnNotificationSoundChanged(bool value) { if (!_loading) _ = _settings.SetBoolAsync("NotificationSound", value); }
+    partial void OnStartMinimizedChanged(bool value) { if (!_loading) _ = _settings.SetBoolAsync(SettingsKeys.StartMinimized, value); }
+    partial void OnNotificationStyleChanged(string value) { if (!_loading) _ = _settings.SetAsync(SettingsKeys.NotificationStyle, value == "Windows" ? "Windows" : "Outlook"); }
+    partial void OnNotificationSoundChanged(bool value) { if (!_loading) _ = _settings.SetBoolAsync(SettingsKeys.NotificationSound, value); }
     /// <summary>
     /// Theme changes go through ThemeService rather than the settings store directly.
     /// </summary>
     partial void OnIsDarkThemeChanged(bool value) { if (!_loading) _ = _theme.SetThemeAsync(value ? "Dark" : "Light"); }
-    partial void OnWeekStartsMondayChanged(bool value) { if (!_loading) _ = _settings.SetAsync("WeekStart", value ? "Monday" : "Sunday"); }
+    partial void OnWeekStartsMondayChanged(bool value) { if (!_loading) _ = _settings.SetAsync(SettingsKeys.WeekStart, value ? "Monday" : "Sunday"); }
     /// <summary>
     /// The global clock format is updated even during loading, so it follows the stored value as
     /// soon as LoadAsync reads it.
     /// </summary>
-    partial void OnUse24HourChanged(bool value) { AppTime.Use24Hour = value; if (!_loading) _ = _settings.SetBoolAsync("TimeFormat24h", value); }
-    partial void OnMonthScrollByWeekChanged(bool value) { if (!_loading) _ = _settings.SetAsync("MonthScrollUnit", value ? "Week" : "Month"); }
-    partial void OnDefaultViewChanged(string value) { if (!_loading) _ = _settings.SetAsync("DefaultView", value); }
-    partial void OnDefaultReminderMinutesChanged(int value) { if (!_loading) _ = _settings.SetAsync("DefaultReminderMinutes", value.ToString()); }
-    partial void OnAgendaEnabledChanged(bool value) { if (!_loading) _ = _settings.SetBoolAsync("AgendaEnabled", value); }
+    partial void OnUse24HourChanged(bool value) { AppTime.Use24Hour = value; if (!_loading) _ = _settings.SetBoolAsync(SettingsKeys.TimeFormat24h, value); }
+    partial void OnMonthScrollByWeekChanged(bool value) { if (!_loading) _ = _settings.SetAsync(SettingsKeys.MonthScrollUnit, value ? "Week" : "Month"); }
+    partial void OnDefaultViewChanged(string value) { if (!_loading) _ = _settings.SetAsync(SettingsKeys.DefaultView, value); }
+    partial void OnDefaultReminderMinutesChanged(int value) { if (!_loading) _ = _settings.SetAsync(SettingsKeys.DefaultReminderMinutes, value.ToString()); }
+    partial void OnAgendaEnabledChanged(bool value) { if (!_loading) _ = _settings.SetBoolAsync(SettingsKeys.AgendaEnabled, value); }
     /// <summary>
     /// An empty or null time is not saved, so the previously stored agenda time stays in effect.
     /// </summary>
-    partial void OnAgendaTimeChanged(string value) { if (!_loading && !string.IsNullOrEmpty(value)) _ = _settings.SetAsync("AgendaTime", value); }
+    partial void OnAgendaTimeChanged(string value) { if (!_loading && !string.IsNullOrEmpty(value)) _ = _settings.SetAsync(SettingsKeys.AgendaTime, value); }
     partial void OnSyncLoggedInChanged(bool value) => OnPropertyChanged(nameof(SyncNotLoggedIn));
 }

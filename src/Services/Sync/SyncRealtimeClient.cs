@@ -64,9 +64,9 @@ public sealed class SyncRealtimeClient : IDisposable
         {
             try
             {
-                var baseUrl = await _settings.GetAsync("SyncBaseUrl", null, ct);
-                var token = TokenProtector.Unprotect(await _settings.GetAsync("SyncToken", null, ct));
-                var calendarId = await _settings.GetAsync("SyncCalendarId", null, ct);
+                var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, null, ct);
+                var token = TokenProtector.Unprotect(await _settings.GetAsync(SettingsKeys.SyncToken, null, ct));
+                var calendarId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, null, ct);
 
                 if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calendarId))
                 {

@@ -39,9 +39,9 @@ public class SyncService
     /// <summary>ログイン済み（サーバー URL・トークン・カレンダー ID の 3 つが揃っている）か</summary>
     public async Task<bool> IsConfiguredAsync(CancellationToken ct = default)
     {
-        var url = await _settings.GetAsync("SyncBaseUrl", ct: ct);
-        var token = await _settings.GetAsync("SyncToken", ct: ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var url = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
+        var token = await _settings.GetAsync(SettingsKeys.SyncToken, ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         return !string.IsNullOrWhiteSpace(url) && !string.IsNullOrWhiteSpace(token) && !string.IsNullOrWhiteSpace(calId);
     }
 
@@ -61,15 +61,15 @@ public class SyncService
         if (!string.IsNullOrEmpty(resp.Token))
         {
             // The trailing slash is trimmed so paths appended later don't get a double slash.
-            await _settings.SetAsync("SyncBaseUrl", baseUrl.TrimEnd('/'), ct);
-            await _settings.SetAsync("SyncToken", TokenProtector.Protect(resp.Token), ct);
+            await _settings.SetAsync(SettingsKeys.SyncBaseUrl, baseUrl.TrimEnd('/'), ct);
+            await _settings.SetAsync(SettingsKeys.SyncToken, TokenProtector.Protect(resp.Token), ct);
             // The cursor is cleared, so the next sync pulls from the beginning for the new
             // account.
-            await _settings.SetAsync("SyncCursor", "", ct); // アカウント/サーバー交換時は再取得
-            await _settings.SetAsync("SyncUserId", resp.UserId ?? "", ct);              // 抜ける/BAN一覧の「自分」判定用
-            await _settings.SetAsync("SyncEmail", resp.Email ?? email, ct);
-            await _settings.SetAsync("SyncUsername", resp.Username ?? username ?? "", ct);
-            await _settings.SetBoolAsync("SyncIsAdmin", resp.IsAdmin, ct);
+            await _settings.SetAsync(SettingsKeys.SyncCursor, "", ct); // アカウント/サーバー交換時は再取得
+            await _settings.SetAsync(SettingsKeys.SyncUserId, resp.UserId ?? "", ct);              // 抜ける/BAN一覧の「自分」判定用
+            await _settings.SetAsync(SettingsKeys.SyncEmail, resp.Email ?? email, ct);
+            await _settings.SetAsync(SettingsKeys.SyncUsername, resp.Username ?? username ?? "", ct);
+            await _settings.SetBoolAsync(SettingsKeys.SyncIsAdmin, resp.IsAdmin, ct);
             var cals = await _api.ListCalendarsAsync(baseUrl, resp.Token, ct);
             // The server's default calendar is preferred; otherwise the first listed one is used.
             // With no calendars, SyncCalendarId and SyncRole are cleared and IsConfiguredAsync is
@@ -79,15 +79,15 @@ public class SyncService
                 : resp.DefaultCalendarId;
             if (!string.IsNullOrEmpty(calId))
             {
-                await _settings.SetAsync("SyncCalendarId", calId!, ct);
+                await _settings.SetAsync(SettingsKeys.SyncCalendarId, calId!, ct);
                 // ロールも保存する（無いと編集が閲覧専用と判定される）
                 var role = cals.Calendars.FirstOrDefault(c => c.Id == calId)?.Role ?? "";
-                await _settings.SetAsync("SyncRole", role, ct);
+                await _settings.SetAsync(SettingsKeys.SyncRole, role, ct);
             }
             else
             {
-                await _settings.SetAsync("SyncCalendarId", "", ct);
-                await _settings.SetAsync("SyncRole", "", ct);
+                await _settings.SetAsync(SettingsKeys.SyncCalendarId, "", ct);
+                await _settings.SetAsync(SettingsKeys.SyncRole, "", ct);
             }
         }
         return resp;
@@ -97,14 +97,14 @@ public class SyncService
     // いずれも Owner 専用操作はサーバーが 403 を返す。
 
     private async Task<string?> GetTokenAsync(CancellationToken ct)
-        => TokenProtector.Unprotect(await _settings.GetAsync("SyncToken", ct: ct)); // DPAPI で暗号化して保持
+        => TokenProtector.Unprotect(await _settings.GetAsync(SettingsKeys.SyncToken, ct: ct)); // DPAPI で暗号化して保持
 
     /// <summary>招待リンクを作る（role: editor | viewer）</summary>
     public async Task<InviteResponse> CreateInviteAsync(string role, int maxUses, CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId))
             return new InviteResponse { Error = "not_configured" };
         return await _api.CreateInviteAsync(baseUrl, token, new(role, calId, maxUses), ct);
@@ -113,7 +113,7 @@ public class SyncService
     /// <summary>招待コード一覧（作成者/ロール/使用数/有効性）</summary>
     public async Task<InvitesResponse> ListInvitesAsync(CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token))
             return new InvitesResponse { Error = "not_configured" };
@@ -123,7 +123,7 @@ public class SyncService
     /// <summary>招待コードを無効化する（多数回招待リンクを止める）</summary>
     public async Task RevokeInviteAsync(string code, CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token)) return;
         await _api.RevokeInviteAsync(baseUrl, token, code, ct);
@@ -135,19 +135,19 @@ public class SyncService
     /// </summary>
     public async Task SetUsernameAsync(string username, CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token)) return;
         await _api.SetUsernameAsync(baseUrl, token, username, ct);
-        await _settings.SetAsync("SyncUsername", username, ct);
+        await _settings.SetAsync(SettingsKeys.SyncUsername, username, ct);
     }
 
     /// <summary>メンバー一覧。呼び出し側は Error を見る</summary>
     public async Task<MembersResponse> ListMembersAsync(CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId))
             return new MembersResponse { Error = "not_configured" };
         return await _api.ListMembersAsync(baseUrl, token, calId, ct);
@@ -155,14 +155,14 @@ public class SyncService
 
     /// <summary>自分のサーバー上のユーザーID（抜ける操作・「自分」判定に使う）</summary>
     public async Task<string?> GetUserIdAsync(CancellationToken ct = default)
-        => await _settings.GetAsync("SyncUserId", ct: ct);
+        => await _settings.GetAsync(SettingsKeys.SyncUserId, ct: ct);
 
     /// <summary>メンバーをキックする（ban=true はカレンダー単位の BAN でアカウント削除はしない）</summary>
     public async Task KickMemberAsync(string userId, bool ban, CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId)) return;
         await _api.KickMemberAsync(baseUrl, token, calId, userId, ban, ct);
     }
@@ -170,9 +170,9 @@ public class SyncService
     /// <summary>BAN 中ユーザー一覧（email/username/banned_at。招待での再参加拒否はサーバー側でかかる）</summary>
     public async Task<BansResponse> ListBansAsync(CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId))
             return new BansResponse { Error = "not_configured" };
         return await _api.ListBansAsync(baseUrl, token, calId, ct);
@@ -181,9 +181,9 @@ public class SyncService
     /// <summary>BAN を解除する（owner のみ。解除すると招待リンク経由で再参加できる＝ ban ≠ 退出）</summary>
     public async Task UnbanMemberAsync(string userId, CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId)) return;
         await _api.UnbanAsync(baseUrl, token, calId, userId, ct);
     }
@@ -191,10 +191,10 @@ public class SyncService
     /// <summary>カレンダーから抜ける。抜けたあとのカレンダーデータはローカルから消す（no-ghost）</summary>
     public async Task<LeaveResponse> LeaveAsync(CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
-        var myId = await _settings.GetAsync("SyncUserId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
+        var myId = await _settings.GetAsync(SettingsKeys.SyncUserId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId))
             return new LeaveResponse { Error = "not_configured" };
         var resp = await _api.LeaveAsync(baseUrl, token, calId, ct);
@@ -235,12 +235,12 @@ public class SyncService
     /// <summary>サーバーログインを解除する（トークン・接続先などを無効化）。データはローカルに残る</summary>
     public async Task LogoutAsync(CancellationToken ct = default)
     {
-        await _settings.SetAsync("SyncToken", "", ct);
-        await _settings.SetAsync("SyncCalendarId", "", ct);
-        await _settings.SetAsync("SyncCursor", "", ct);
-        await _settings.SetBoolAsync("SyncIsAdmin", false, ct);
-        await _settings.SetAsync("SyncRole", "", ct);
-        await _settings.SetAsync("SharedMembers", "", ct); // 表示名解決用のメンバーキャッシュもリセット
+        await _settings.SetAsync(SettingsKeys.SyncToken, "", ct);
+        await _settings.SetAsync(SettingsKeys.SyncCalendarId, "", ct);
+        await _settings.SetAsync(SettingsKeys.SyncCursor, "", ct);
+        await _settings.SetBoolAsync(SettingsKeys.SyncIsAdmin, false, ct);
+        await _settings.SetAsync(SettingsKeys.SyncRole, "", ct);
+        await _settings.SetAsync(SettingsKeys.SharedMembers, "", ct); // 表示名解決用のメンバーキャッシュもリセット
         _membersRefreshedAt = DateTime.MinValue;
     }
 
@@ -253,9 +253,9 @@ public class SyncService
     /// </summary>
     public async Task<string?> AddMemberByEmailAsync(string email, CancellationToken ct = default)
     {
-        var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+        var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
         var token = await GetTokenAsync(ct);
-        var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+        var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
         if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId))
             return "未接続です。先にログインしてください。";
         try
@@ -293,9 +293,9 @@ public class SyncService
         }
         try
         {
-            var baseUrl = await _settings.GetAsync("SyncBaseUrl", ct: ct);
+            var baseUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, ct: ct);
             var token = await GetTokenAsync(ct);
-            var calId = await _settings.GetAsync("SyncCalendarId", ct: ct);
+            var calId = await _settings.GetAsync(SettingsKeys.SyncCalendarId, ct: ct);
             if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(calId))
             {
                 result.Error = "not_configured";
@@ -303,19 +303,19 @@ public class SyncService
             }
 
             // ロールが未保存ならカレンダー一覧から取り直す（無いと編集が閲覧専用と判定される）
-            if (string.IsNullOrEmpty(await _settings.GetAsync("SyncRole", ct: ct)))
+            if (string.IsNullOrEmpty(await _settings.GetAsync(SettingsKeys.SyncRole, ct: ct)))
             {
                 try
                 {
                     var cals = await _api.ListCalendarsAsync(baseUrl, token, ct);
                     var role = cals.Calendars.FirstOrDefault(c => c.Id == calId)?.Role ?? "";
                     if (!string.IsNullOrEmpty(role))
-                        await _settings.SetAsync("SyncRole", role, ct);
+                        await _settings.SetAsync(SettingsKeys.SyncRole, role, ct);
                 }
                 catch (Exception ex2) { _log.Warn("Role fetch failed (retry next sync): " + ex2.Message); }
             }
 
-            var since = await _settings.GetAsync("SyncCursor", Epoch, ct) ?? Epoch;
+            var since = await _settings.GetAsync(SettingsKeys.SyncCursor, Epoch, ct) ?? Epoch;
             PullResponse pull;
             try
             {
@@ -335,7 +335,7 @@ public class SyncService
             result.Pulled = await ApplyPullAsync(pull, result.Conflicts, ct);
             // The cursor moves only after the pull was applied and saved. If applying throws, the
             // same range is pulled again next time instead of being skipped.
-            await _settings.SetAsync("SyncCursor", pull.ServerTime, ct);
+            await _settings.SetAsync(SettingsKeys.SyncCursor, pull.ServerTime, ct);
 
             // push: dirty な行と、サーバーへの削除待ちの行をまとめて送る
             var (dirtyEvents, eventsSnap) = await LoadDirtyAsync(ct);
@@ -393,7 +393,7 @@ public class SyncService
                 Id = x.UserId,
                 Name = x.Username ?? x.Email ?? "メンバー",
             }).ToList();
-            await _settings.SetAsync("SharedMembers", JsonSerializer.Serialize(entries), ct);
+            await _settings.SetAsync(SettingsKeys.SharedMembers, JsonSerializer.Serialize(entries), ct);
             _membersRefreshedAt = _clock.Now;
         }
         catch (Exception ex) { _log.Warn("Members cache refresh failed (retry later): " + ex.Message); }
@@ -403,7 +403,7 @@ public class SyncService
     // 共有データを消し、自分の行はローカルのみに戻してログアウトする
     internal async Task HandleMembershipLostAsync(CancellationToken ct = default)
     {
-        var myId = await _settings.GetAsync("SyncUserId", ct: ct);
+        var myId = await _settings.GetAsync(SettingsKeys.SyncUserId, ct: ct);
         await ApplyLeaveLocallyAsync(_factory, myId ?? "", ct);
         await LogoutAsync(ct);
         MembershipLost?.Invoke();
@@ -418,7 +418,7 @@ public class SyncService
         var applied = 0;
         await using var db = await _factory.CreateDbContextAsync(ct);
 
-        var myUserId = await _settings.GetAsync("SyncUserId", "", ct) ?? ""; // 他人の予定かの判定に使う
+        var myUserId = await _settings.GetAsync(SettingsKeys.SyncUserId, "", ct) ?? ""; // 他人の予定かの判定に使う
 
         if (pull.Events.Count > 0)
         {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
+using CalendarApp.Services;
 
 namespace CalendarApp.Converters;
 
@@ -14,7 +15,7 @@ public class ColorTagToBrushConverter : IValueConverter
     /// Shared, so the same brush instance is returned for every invalid or empty value.
     /// </summary>
     private static readonly SolidColorBrush DefaultBrush =
-        new((Color)ColorConverter.ConvertFromString("#2D7DD2"));
+        new((Color)ColorConverter.ConvertFromString(CategoryService.DefaultColorHex));
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {

@@ -85,7 +85,7 @@ public partial class MainViewModel : ObservableObject
     /// Active owner filter: "mine", "all", or another owner's user id. PassesFilter and
     /// ApplyPerUserColorsIfAll read this value, not SelectedOwnerFilter.
     /// </summary>
-    private string _ownerFilterKey = "mine";
+    private string _ownerFilterKey = OwnerFilterOption.KeyMine;
     /// <summary>
     /// Color per owner id, rebuilt on every load. The key "" stands for the current user's own
     /// events.
@@ -121,7 +121,7 @@ public partial class MainViewModel : ObservableObject
     public ObservableCollection<WeekdayHeaderItem> WeekdayHeaders { get; } = new();
 
     // ---- 共有タグ絞り込み（所有者フィルタで「自分のみ」選択中のみ利用可） ----
-    public bool IsTagFilterAvailable => _ownerFilterKey == "mine";
+    public bool IsTagFilterAvailable => _ownerFilterKey == OwnerFilterOption.KeyMine;
 
     /// <summary>
     /// Walks the whole tag tree on every access, so it always reflects the current checkbox state.
@@ -181,7 +181,7 @@ public partial class MainViewModel : ObservableObject
         // "mine".
         if (string.IsNullOrEmpty(ownerFilter))
         {
-            ownerFilter = await _settings.GetBoolAsync(SettingsKeys.ShowAllOwners, false) ? "all" : "mine";
+            ownerFilter = await _settings.GetBoolAsync(SettingsKeys.ShowAllOwners, false) ? OwnerFilterOption.KeyAll : OwnerFilterOption.KeyMine;
         }
         _ownerFilterKey = ownerFilter;
 
@@ -350,9 +350,9 @@ public partial class MainViewModel : ObservableObject
 
         switch (_ownerFilterKey)
         {
-            case "all":
+            case OwnerFilterOption.KeyAll:
                 break;
-            case "mine":
+            case OwnerFilterOption.KeyMine:
                 if (!IsMine(ev)) return false;
                 break;
             default:
@@ -508,15 +508,15 @@ public partial class MainViewModel : ObservableObject
             _ownerColors[others[i].Id] = OwnerPalette[(i + 1) % OwnerPalette.Length];
         }
 
-        var keys = new[] { "mine", "all" }.Concat(others.Select(o => o.Id)).ToList();
+        var keys = new[] { OwnerFilterOption.KeyMine, OwnerFilterOption.KeyAll }.Concat(others.Select(o => o.Id)).ToList();
         // The options are rebuilt only when the key list changes, so the selected option object
         // survives ordinary reloads.
         if (!OwnerFilterOptions.Select(o => o.Key).SequenceEqual(keys))
         {
             _suppressReload = true;
             OwnerFilterOptions.Clear();
-            OwnerFilterOptions.Add(new OwnerFilterOption("mine", "自分のみ", null));
-            OwnerFilterOptions.Add(new OwnerFilterOption("all", "全員（色分け）", null));
+            OwnerFilterOptions.Add(new OwnerFilterOption(OwnerFilterOption.KeyMine, "自分のみ", null));
+            OwnerFilterOptions.Add(new OwnerFilterOption(OwnerFilterOption.KeyAll, "全員（色分け）", null));
             foreach (var other in others)
             {
                 OwnerFilterOptions.Add(new OwnerFilterOption(other.Id, other.Name, _ownerColors[other.Id]));
@@ -540,7 +540,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private void ApplyPerUserColorsIfAll(List<CalendarEvent> events)
     {
-        if (_ownerFilterKey != "all") return;
+        if (_ownerFilterKey != OwnerFilterOption.KeyAll) return;
         foreach (var ev in events)
         {
             // Own events, including those with no owner id, use the "" color entry.
@@ -973,7 +973,7 @@ public partial class MainViewModel : ObservableObject
 
         // Shared-tag filtering exists only for "mine", so switching to any other owner clears
         // every tag selection without starting a pass per node.
-        if (value.Key != "mine")
+        if (value.Key != OwnerFilterOption.KeyMine)
         {
             _suppressTagSearch = true;
             foreach (var node in TagTreeBuilder.Flatten(FilterTagRoots))

@@ -16,8 +16,6 @@ namespace CalendarApp.ViewModels;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    private const string DefaultSyncUrl = "https://sync.example";
-
     private readonly AutoStartService _autoStart;
     private readonly SettingsService _settings;
     private readonly ThemeService _theme;
@@ -111,7 +109,7 @@ public partial class SettingsViewModel : ObservableObject
         SyncUrl = await _settings.GetAsync(SettingsKeys.SyncBaseUrl, "") ?? "";
         // An empty or whitespace-only stored address is replaced with the built-in default before
         // display.
-        if (string.IsNullOrWhiteSpace(SyncUrl)) SyncUrl = DefaultSyncUrl;
+        if (string.IsNullOrWhiteSpace(SyncUrl)) SyncUrl = AppEndpoints.SyncBaseUrl;
         SyncEmail = await _settings.GetAsync(SettingsKeys.SyncEmail, "") ?? "";
         SyncUsername = await _settings.GetAsync(SettingsKeys.SyncUsername, "") ?? "";
         var token = await _settings.GetAsync(SettingsKeys.SyncToken, "");

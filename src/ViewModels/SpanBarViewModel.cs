@@ -1,4 +1,5 @@
 using CalendarApp.Models;
+using CalendarApp.Services;
 using System.Windows;
 
 namespace CalendarApp.ViewModels;
@@ -18,7 +19,7 @@ public class SpanBarViewModel
     /// <summary>
     /// Falls back to a fixed colour when the event has none or only whitespace.
     /// </summary>
-    public string ColorTag => string.IsNullOrWhiteSpace(Event.ColorTag) ? "#2D7DD2" : Event.ColorTag!;
+    public string ColorTag => string.IsNullOrWhiteSpace(Event.ColorTag) ? CategoryService.DefaultColorHex : Event.ColorTag!;
     public Thickness Margin { get; }
 
     public SpanBarViewModel(CalendarEvent ev, int startCol, int span, int lane)

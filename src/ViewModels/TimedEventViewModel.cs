@@ -1,4 +1,5 @@
 using CalendarApp.Models;
+using CalendarApp.Services;
 using System.Windows;
 
 namespace CalendarApp.ViewModels;
@@ -13,7 +14,7 @@ public class TimedEventViewModel
     public string TimeRange { get; }
 
     public string Title => Event.Title;
-    public string ColorTag => string.IsNullOrWhiteSpace(Event.ColorTag) ? "#2D7DD2" : Event.ColorTag!;
+    public string ColorTag => string.IsNullOrWhiteSpace(Event.ColorTag) ? CategoryService.DefaultColorHex : Event.ColorTag!;
 
     public TimedEventViewModel(CalendarEvent ev, double top, double height, double leftOffset, string timeRange)
     {

@@ -121,7 +121,7 @@ namespace CalendarApp
                 string[] parts = blob.Split(',');
                 // Local parser that is only invoked after the field count has been checked below;
                 // a malformed number throws into the catch.
-                int I(int i) => int.Parse(parts[i], CultureInfo.InvariantCulture);
+                int Field(int i) => int.Parse(parts[i], CultureInfo.InvariantCulture);
 
                 if (parts.Length != 5)
                 {
@@ -133,8 +133,8 @@ namespace CalendarApp
                 var wp = new WINDOWPLACEMENT
                 {
                     length = Marshal.SizeOf<WINDOWPLACEMENT>(),
-                    showCmd = I(0) == SwShowMaximized ? SwShowMaximized : SwShowNormal,
-                    normal = new RECT { Left = I(1), Top = I(2), Right = I(3), Bottom = I(4) }
+                    showCmd = Field(0) == SwShowMaximized ? SwShowMaximized : SwShowNormal,
+                    normal = new RECT { Left = Field(1), Top = Field(2), Right = Field(3), Bottom = Field(4) }
                 };
 
                 // A rectangle narrower or shorter than 300 pixels is ignored, and the startup

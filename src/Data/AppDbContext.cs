@@ -226,7 +226,7 @@ public class AppDbContext : DbContext
         var connection = Database.GetDbConnection();
 
         // 色（大文字小文字無視）→ カテゴリID。同色重複は後に読んだ行（未削除・並び順が前・Id が小さい行）が勝つ。
-        var nameToId = new Dictionary<string, int>();
+        var colorToId = new Dictionary<string, int>();
         using (var cmd = connection.CreateCommand())
         {
             cmd.Transaction = _migrationTx;
@@ -235,7 +235,7 @@ public class AppDbContext : DbContext
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
-                nameToId[reader.GetString(1).ToUpperInvariant()] = reader.GetInt32(0);
+                colorToId[reader.GetString(1).ToUpperInvariant()] = reader.GetInt32(0);
             }
         }
 
@@ -256,11 +256,11 @@ public class AppDbContext : DbContext
             // leave no gaps.
             var pos = 0;
             var seen = new HashSet<int>();
-            // A value such as "#ff0000, ,#00FF00" yields two names; blanks are dropped and spaces
+            // A value such as "#ff0000, ,#00FF00" yields two colours; blanks are dropped and spaces
             // trimmed.
-            foreach (var name in raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var color in raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                if (!nameToId.TryGetValue(name.ToUpperInvariant(), out var catId)) continue;
+                if (!colorToId.TryGetValue(color.ToUpperInvariant(), out var catId)) continue;
                 if (!seen.Add(catId)) continue; // 同一イベントの重複（大小違い含む）は最初に勝った方のみ
                 using var cmd = connection.CreateCommand();
                 cmd.Transaction = _migrationTx;

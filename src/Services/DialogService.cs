@@ -23,8 +23,8 @@ public class DialogService : IDialogService
     // 予定編集ダイアログを開き、OK で閉じられたかを返す。
     public bool ShowEventEditor(EventEditViewModel vm)
     {
-        var ownerWin = new EventEditWindow { DataContext = vm, Owner = GetActiveOwner() };
-        return ownerWin.ShowDialog() == true;
+        var editor = new EventEditWindow { DataContext = vm, Owner = GetActiveOwner() };
+        return editor.ShowDialog() == true;
     }
 
     // MainViewModel を DataContext として結果検索窓を表示する。既に開いていれば前面に出す。

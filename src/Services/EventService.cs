@@ -268,7 +268,7 @@ public class EventService
             else
             {
                 // 開始時刻または開く先 URL が変わったら「最終起動」を消去する（再度 1 回自動起動されるように）
-                var urlEditorChanged =
+                var startOrUrlChanged =
                     existing.StartTime != ev.StartTime ||
                     !string.Equals(existing.Url, ev.Url, StringComparison.Ordinal);
 
@@ -280,7 +280,7 @@ public class EventService
                 existing.ExtraLocations = ev.ExtraLocations;
                 existing.Url = ev.Url;
                 existing.UrlAutoOpen = ev.UrlAutoOpen;
-                if (urlEditorChanged) existing.UrlLastOpened = null;
+                if (startOrUrlChanged) existing.UrlLastOpened = null;
                 existing.ExtraUrls = ev.ExtraUrls;
                 existing.Memo = ev.Memo;
                 existing.ColorTag = ev.ColorTag;

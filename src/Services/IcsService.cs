@@ -417,7 +417,7 @@ public class IcsService
         }
         if (e.RecurrenceType == RecurrenceType.Monthly)
         {
-            e.RecurrenceMonthEnd = map.TryGetValue("BYMONTHDAY", out var mle) && mle.Trim() == "-1";
+            e.RecurrenceMonthEnd = map.TryGetValue("BYMONTHDAY", out var monthDay) && monthDay.Trim() == "-1";
         }
         if (e.RecurrenceType == RecurrenceType.MonthlyByWeekday)
         {

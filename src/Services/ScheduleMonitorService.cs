@@ -321,21 +321,21 @@ public class ScheduleMonitorService : IDisposable
     public static (DateTime occurrenceStart, DateTime remindTime)? FindDueOccurrence(
         CalendarEvent ev, Reminder r, DateTime now)
     {
-        // max is the earliest occurrence start that still counts, 12 hours before now.
-        var max = now.AddHours(-12);
+        // earliestStart is the earliest occurrence start that still counts, 12 hours before now.
+        var earliestStart = now.AddHours(-12);
         // With no LastNotified, every occurrence in the window is treated as not yet notified.
         var lastNotified = r.LastNotified ?? DateTime.MinValue;
         var excluded = RecurrenceHelper.ParseExceptions(ev.ExceptionDates);
 
         foreach (var occStart in RecurrenceHelper.EnumerateStarts(
                      ev.StartTime, ev.RecurrenceType, ev.RecurrenceEndDate,
-                     max.AddDays(-1), now.AddMinutes(1 + r.MinutesBefore), excluded,
+                     earliestStart.AddDays(-1), now.AddMinutes(1 + r.MinutesBefore), excluded,
                      ev.RecurrenceInterval, ev.RecurrenceCount, ev.RecurrenceWeekdays, ev.RecurrenceMonthEnd))
         {
             var remindTime = occStart.AddMinutes(-r.MinutesBefore);
             // Returns the earliest qualifying occurrence, so missed occurrences are reported one
             // per cycle, oldest first.
-            if (remindTime <= now && occStart >= max && remindTime > lastNotified)
+            if (remindTime <= now && occStart >= earliestStart && remindTime > lastNotified)
                 return (occStart, remindTime);
         }
         return null;

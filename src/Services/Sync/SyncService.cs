@@ -312,7 +312,7 @@ public class SyncService
                     if (!string.IsNullOrEmpty(role))
                         await _settings.SetAsync(SettingsKeys.SyncRole, role, ct);
                 }
-                catch (Exception ex2) { _log.Warn("Role fetch failed (retry next sync): " + ex2.Message); }
+                catch (Exception ex) { _log.Warn("Role fetch failed (retry next sync): " + ex.Message); }
             }
 
             var since = await _settings.GetAsync(SettingsKeys.SyncCursor, Epoch, ct) ?? Epoch;

@@ -14,20 +14,20 @@ public partial class CalendarDayViewModel
     /// <summary>
     /// Today wins over the month check; other-month days get a new brush on every read.
     /// </summary>
-    public System.Windows.Media.Brush CellBackground => IsToday
-        ? System.Windows.Media.Brushes.RoyalBlue
+    public Brush CellBackground => IsToday
+        ? Brushes.RoyalBlue
         : IsCurrentMonth
-            ? System.Windows.Media.Brushes.White
-            : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xF1, 0xF3, 0xF5));
+            ? Brushes.White
+            : new SolidColorBrush(Color.FromRgb(0xF1, 0xF3, 0xF5));
 
     /// <summary>
     /// Days outside the current month have grey text.
     /// </summary>
-    public System.Windows.Media.Brush DayTextColor => IsToday
-        ? System.Windows.Media.Brushes.White
+    public Brush DayTextColor => IsToday
+        ? Brushes.White
         : IsCurrentMonth
-            ? System.Windows.Media.Brushes.Black
-            : System.Windows.Media.Brushes.Gray;
+            ? Brushes.Black
+            : Brushes.Gray;
 
     public FontWeight DayTextWeight => IsToday ? FontWeights.Bold : FontWeights.Normal;
 }

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace CalendarApp.Views;
 
-public partial class ScheduleView : System.Windows.Controls.UserControl
+public partial class ScheduleView : UserControl
 {
     // Dragging the body of a timed event moves it; dragging near its bottom edge resizes it.
     // Positions and heights snap to 15-minute steps.
@@ -17,11 +17,11 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
     /// One snap step in pixels; with a 60px hour this is 15px, so every drag moves in quarter-hour
     /// increments.
     /// </summary>
-    private static double SnapPx => SnapMinutes / 60.0 * ViewModels.DayViewLayout.HourHeight;
-    private static double DayHeight => ViewModels.DayViewLayout.HourHeight * ViewModels.DayViewLayout.TotalHours;
+    private static double SnapPx => SnapMinutes / 60.0 * DayViewLayout.HourHeight;
+    private static double DayHeight => DayViewLayout.HourHeight * DayViewLayout.TotalHours;
 
     private TimedEventViewModel? _dragVm;
-    private System.Windows.Controls.Button? _dragButton;
+    private Button? _dragButton;
     private FrameworkElement? _dragColumn;
     private double _grabOffsetY, _origTop, _origHeight;
     private bool _resizing, _dragging, _applyingDrag;
@@ -32,13 +32,13 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
     private void DayColumn_MouseDown(object sender, MouseButtonEventArgs e)
     {
         if (e.ClickCount != 2) return;
-        if (sender is System.Windows.FrameworkElement fe
+        if (sender is FrameworkElement fe
             && fe.DataContext is DayColumnViewModel column
-            && this.DataContext is ViewModels.MainViewModel vm)
+            && this.DataContext is MainViewModel vm)
         {
             // Double-click creation snaps to the nearest half hour, not the 15-minute drag step.
             // At a 60px hour, a click at y=95 gives 95 minutes, which rounds to 90.
-            var minutes = Math.Round(e.GetPosition(fe).Y / ViewModels.DayViewLayout.HourHeight * 60.0 / 30.0) * 30.0;
+            var minutes = Math.Round(e.GetPosition(fe).Y / DayViewLayout.HourHeight * 60.0 / 30.0) * 30.0;
             // Clamping to 1410 minutes (23:30) keeps a new event starting inside the clicked day,
             // even below the last slot.
             minutes = Math.Max(0, Math.Min(1410, minutes));
@@ -53,10 +53,10 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
         // While a save is awaiting, every press on an event is swallowed so that a second drag
         // cannot start on stale data.
         if (_applyingDrag) { e.Handled = true; return; }
-        if (sender is not System.Windows.Controls.Button btn || btn.DataContext is not TimedEventViewModel vm) return;
+        if (sender is not Button btn || btn.DataContext is not TimedEventViewModel vm) return;
         // Recurring occurrences are generated, not single rows; dragging isn't supported for them.
         if (vm.Event.RecurrenceType != CalendarApp.Models.RecurrenceType.None) return;
-        if (this.DataContext is ViewModels.MainViewModel host && !host.CanModifyEvent(vm.Event)) return;
+        if (this.DataContext is MainViewModel host && !host.CanModifyEvent(vm.Event)) return;
         if (FindColumn(btn) is not { } col) return;
 
         _dragVm = vm;
@@ -73,7 +73,7 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
         _dragging = false;
     }
 
-    private void TimedEvent_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+    private void TimedEvent_PreviewMouseMove(object sender, MouseEventArgs e)
     {
         if (_dragVm is null || _dragButton is null || _dragColumn is null) return;
         if (e.LeftButton != MouseButtonState.Pressed) return;
@@ -99,7 +99,7 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
             var top = Math.Max(0, Math.Min(DayHeight - _origHeight, Snap(y - _grabOffsetY)));
             // The visual move uses a transform only. The margin stays untouched until the release
             // is applied and the view model changes.
-            _dragButton.RenderTransform = new System.Windows.Media.TranslateTransform(0, top - _origTop);
+            _dragButton.RenderTransform = new TranslateTransform(0, top - _origTop);
         }
         e.Handled = true;
     }
@@ -133,15 +133,15 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
         {
             // New duration follows the resized height.
             var h = double.IsNaN(btn.Height) ? _origHeight : btn.Height;
-            var minutes = Math.Round(h / ViewModels.DayViewLayout.HourHeight * 60.0);
+            var minutes = Math.Round(h / DayViewLayout.HourHeight * 60.0);
             newStart = sourceEvent.StartTime;
             newEnd = newStart.AddMinutes(Math.Max(SnapMinutes, minutes));
         }
         else
         {
             // Offset applied during the drag, committed only on release.
-            var yOff = (btn.RenderTransform as System.Windows.Media.TranslateTransform)?.Y ?? 0.0;
-            var minutes = Math.Round((_origTop + yOff) / ViewModels.DayViewLayout.HourHeight * 60.0);
+            var yOff = (btn.RenderTransform as TranslateTransform)?.Y ?? 0.0;
+            var minutes = Math.Round((_origTop + yOff) / DayViewLayout.HourHeight * 60.0);
             // The new start keeps the original date, and the start is never earlier than midnight.
             // The duration is preserved.
             newStart = sourceEvent.StartTime.Date.AddMinutes(Math.Max(0, minutes));
@@ -158,14 +158,14 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
             catch (Exception ex)
             {
                 // Log and show detail.
-                CalendarApp.App.Services.GetRequiredService<CalendarApp.Services.LogService>().Error("Drag apply failed.", ex);
-                System.Windows.MessageBox.Show(Window.GetWindow(this), "時刻の変更に失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                App.Services.GetRequiredService<Services.LogService>().Error("Drag apply failed.", ex);
+                MessageBox.Show(Window.GetWindow(this), "時刻の変更に失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         finally { _applyingDrag = false; }
     }
 
-    private void TimedEvent_LostMouseCapture(object sender, System.Windows.Input.MouseEventArgs e)
+    private void TimedEvent_LostMouseCapture(object sender, MouseEventArgs e)
     {
         // Capture lost mid-drag: cancel and clear the visual.
         var btn = _dragButton;
@@ -174,9 +174,9 @@ public partial class ScheduleView : System.Windows.Controls.UserControl
         if (dragging && btn is not null) ResetVisual(btn);
     }
 
-    private static void ResetVisual(System.Windows.Controls.Button btn)
+    private static void ResetVisual(Button btn)
     {
-        btn.RenderTransform = System.Windows.Media.Transform.Identity;
+        btn.RenderTransform = Transform.Identity;
         // Clearing the local Height lets the bound layout take over again.
         btn.ClearValue(FrameworkElement.HeightProperty); // remove resize override so Margin/MinHeight layout wins
     }
